@@ -1,0 +1,9 @@
+namespace AssemblyMetadata
+{
+    internal class AssemblyInfoAttribute : System.Attribute
+    {
+        public AssemblyInfoAttribute(string str)
+        {
+        }
+    }
+}

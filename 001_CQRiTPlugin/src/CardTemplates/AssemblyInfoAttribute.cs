@@ -1,0 +1,9 @@
+namespace CardTemplates
+{
+	internal class AssemblyInfoAttribute : System.Attribute
+	{
+		public AssemblyInfoAttribute(string str)
+		{
+		}
+	}
+}

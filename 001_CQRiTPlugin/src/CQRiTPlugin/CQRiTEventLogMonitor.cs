@@ -1,5 +1,4 @@
 using CardTemplates;
-using VelreLix.CQReXchange.ClientConsole.GenericInterface;
 using VelreLix.CQReXchange.GenericInterface.Contracts;
 using IR.Integration.Util;
 using IR.Integriti.Integration.Interface;
@@ -57,7 +56,7 @@ namespace CQRiTPlugin
 		{
 			try
 			{
-				var webServiceAddress = $@"net.tcp://{m_deviceData.IpAddressData}:{m_deviceData.TcpPortData}/CQRexchange/";
+				var webServiceAddress = $@"net.tcp://{m_deviceData.Address}:{m_deviceData.Port}/CQRexchange/";
 
 				CQReXchangeCallback iTCallback = new CQReXchangeCallback();
 				NetTcpBinding binding = new NetTcpBinding();
@@ -67,9 +66,9 @@ namespace CQRiTPlugin
 				binding.Security.Mode = SecurityMode.None;
 				DuplexChannelFactory<ICQReXchange> channelFactory = new DuplexChannelFactory<ICQReXchange>(iTCallback, binding, webServiceAddress);
 				ICQReXchange iTProxy = channelFactory.CreateChannel();
-				iTProxy.SetClientToken(m_deviceData.ClientToken);
+				iTProxy.SetClientToken(m_deviceData.SecurityToken);
 
-				m_connectionStatus.UpdateConnectionStatus(DeviceState.Online, "");
+				m_connectionStatus.SetEventLogState(DeviceState.Online, "");
 
 				while (m_shouldDoWork == false)
 				{
@@ -83,9 +82,10 @@ namespace CQRiTPlugin
 						{
 							if (ev.IsAlarm == true)
 							{
-								m_loggingOracle.LogVisibleMessage(m_deviceInfo, m_deviceInfo, string.Empty, ev.LogData, Transitions.DeviceExternalInput_CoincidencyHappened, ev.LogDateTime.HasValue ? new DateTimeOffset(ev.LogDateTime.Value) : DateTimeOffset.Now);
+								if (m_deviceData.MonitorAlarms)
+									m_loggingOracle.LogVisibleMessage(m_deviceInfo, m_deviceInfo, string.Empty, ev.LogData, Transitions.DeviceExternalInput_CoincidencyHappened, ev.LogDateTime.HasValue ? new DateTimeOffset(ev.LogDateTime.Value) : DateTimeOffset.Now);
 							}
-							else
+							else if (m_deviceData.MonitorEventLog)
 							{
 								m_loggingOracle.LogDevEvent(m_deviceInfo, m_deviceInfo, string.Empty, ev.LogData, Transitions.DeviceExternalInput_AlarmNormalised, ev.LogDateTime.HasValue ? new DateTimeOffset(ev.LogDateTime.Value) : DateTimeOffset.Now);
 							}
@@ -104,7 +104,7 @@ namespace CQRiTPlugin
 			catch (Exception ex)
 			{
 				m_loggingOracle.LogMessage(LogSeverity.Error, Resources.ERROR_Failed_to_start, ex);
-				m_connectionStatus.UpdateConnectionStatus(DeviceState.OfflineBadAddress, ex.Message);
+				m_connectionStatus.SetEventLogState(DeviceState.OfflineBadAddress, ex.Message);
 				m_loggingOracle.LogVisibleMessage(m_deviceInfo, m_deviceInfo, EventCategory.DedicatedDevice.ToString(), Resources.INFO_ServiceWorkerFailed + ex.Message, Transitions.DeviceExternalInput_AlarmNormalised, DateTimeOffset.Now);
 				m_shouldDoWork = true;
 			}

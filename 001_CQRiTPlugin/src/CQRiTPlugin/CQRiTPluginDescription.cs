@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using IR.Integration.Util;
 using IR.Integriti;
 using IR.Integriti.Integration.Interface;
-using IR.Integriti.Integration.Interface.ExtensionMethods;
 using IR.Integriti.Integration.Interface.InterfaceTypes;
 using IR.Integriti.Integration.IntegritiInterface;
-using IR.ORM.ExtensionMethods;
-using IR.Util;
 using System.Linq;
 using System.Reflection;
 using IR.Integriti.DbObjects;
@@ -254,12 +251,12 @@ namespace CQRiTPlugin
                     CQRiTGenericDeviceData deviceData = IntegrationSerializeHelper.DeserializeItem<CQRiTGenericDeviceData>(Device.Attributes);
 
                     //Start EventLog Monitor
-                    this.EventLogMonitor = new CQRiTEventLogMonitor(Device, deviceData, CQRiTPluginDescription.HostInterface, Status, IntegritiAPI);
+                    this.EventLogMonitor = new CQRiTEventLogMonitor(Device, deviceData, CQRiTPluginDescription.HostInterface, Status, LoggingOracle);
 
-                    // The user monitor is only created for devices flagged as CQRiT users.
-                    if (deviceData.IsCQRiTUser)
+                    // The user monitor is only created while Sync Users is set.
+                    if (deviceData.SyncUsers)
                     {
-                        this.UserMonitor = new CQRiTUserMonitor(Device.Id, deviceData, LoggingOracle, CQRiTPluginDescription.HostInterface, Status, Device, IntegritiAPI);
+                        this.UserMonitor = new CQRiTUserMonitor(Device.Id, deviceData, IntegritiAPI, CQRiTPluginDescription.HostInterface, Status, Device, LoggingOracle);
                     }
 
                     return true;
@@ -282,12 +279,12 @@ namespace CQRiTPlugin
             {
                 if (EventLogMonitor != null)
                 {
-                    EventLogMonitor.Close();
+                    EventLogMonitor.Shutdown();
                     EventLogMonitor = null;
                 }
                 if (UserMonitor != null)
                 {
-                    UserMonitor.Close();
+                    UserMonitor.Shutdown();
                     UserMonitor = null;
                 }
                 

@@ -6,14 +6,15 @@ using System.ServiceModel;
 using System.Threading;
 using CardTemplates;
 using VelreLix.CQReXchange.GenericInterface.Contracts;
-using IXLAVO.Integration.Util;
-using IXLAVO.Integriti.Common;
-using IXLAVO.Integriti.DbObjects;
-using IXLAVO.Integriti.DbObjects.Messages;
-using IXLAVO.Integriti.Integration.Interface;
-using IXLAVO.Integriti.Integration.IntegritiInterface;
-using IXLAVO.ORM;
-using User = IXLAVO.Integriti.DbObjects.User;
+using IR.Integration.Util;
+using IR.Integriti.Common;
+using IR.Integriti.DbObjects;
+using IR.Integriti.DbObjects.Messages;
+using IR.Integriti.Integration.Interface;
+using IR.Integriti.Integration.IntegritiInterface;
+using IR.ORM;
+using User = IR.Integriti.DbObjects.User;
+using InterfaceTypes = IR.Integriti.Integration.Interface.InterfaceTypes;
 
 namespace CQRiTPlugin
 {
@@ -70,7 +71,7 @@ namespace CQRiTPlugin
 
             //Configure the status so that we are connected
 
-            _status.SetStatus(InterfaceTypes.DeviceState.Connected, "");
+            _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, "");
 
             //Setup last known rw
             _lastKnownRowVersion = FetchCQRiTStateData().LastRowVersion;
@@ -96,17 +97,17 @@ namespace CQRiTPlugin
             var session = _api.GetSession();
 
             //Setup the field defintions
-            _api.DefineCustomFieldDescriptor(deviceInfo, _cqRiTGenericDeviceData.CQRiTUserIdFieldName,
-                typeof(User), CustomFieldDescriptors.CustomFieldEditorType.Number, CQRiTPluginDescription.CQRIT_USER_ID_FIELD,
-                CQRiTPluginDescription.CQRIT_USER_ID_FIELD);
+            _api.DefineCustomFieldDescriptor(deviceInfo, _cqRiTGenericDeviceData.CustomFieldCQRiTUserID,
+                typeof(User), CustomFieldDescriptors.CustomFieldEditorType.Number, CQRiTPluginDescription.CQRIT_USER_ID_FIELD_NAME,
+                CQRiTPluginDescription.CQRIT_USER_ID_FIELD_NAME);
 
-            _api.DefineCustomFieldDescriptor(deviceInfo, _cqRiTGenericDeviceData.CQRiTUserEnabledFieldName,
-                typeof(User), CustomFieldDescriptors.CustomFieldEditorType.CheckBox, CQRiTPluginDescription.CQRIT_USER_PIN_FIELD,
-                CQRiTPluginDescription.CQRIT_USER_PIN_FIELD);
+            _api.DefineCustomFieldDescriptor(deviceInfo, _cqRiTGenericDeviceData.CustomFieldIsCQRiTUser,
+                typeof(User), CustomFieldDescriptors.CustomFieldEditorType.CheckBox, CQRiTPluginDescription.IS_CQRIT_USER_FIELD_NAME,
+                CQRiTPluginDescription.IS_CQRIT_USER_FIELD_NAME);
 
-            _api.DefineCustomFieldDescriptor(deviceInfo, _cqRiTGenericDeviceData.CQRiTUserExtra1FieldName,
-                typeof(User), CustomFieldDescriptors.CustomFieldEditorType.Undefined, CQRiTPluginDescription.CQRIT_EXTRA1_FIELD,
-                CQRiTPluginDescription.CQRIT_EXTRA1_FIELD);
+            _api.DefineCustomFieldDescriptor(deviceInfo, _cqRiTGenericDeviceData.CustomFieldCQRiTUserGroup,
+                typeof(User), CustomFieldDescriptors.CustomFieldEditorType.Undefined, CQRiTPluginDescription.CQRIT_USER_GROUP_FIELD_NAME,
+                CQRiTPluginDescription.CQRIT_USER_GROUP_FIELD_NAME);
 
             //End the session
             _api.EndSession(session);
@@ -117,7 +118,7 @@ namespace CQRiTPlugin
         private bool Api_IsUserCQRiTMapped(Entity user)
         {
             var customFieldValue = user.CustomFields.GetFieldValue(
-                CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CQRiTUserEnabledFieldName)) as bool?;
+                CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CustomFieldIsCQRiTUser)) as bool?;
             return customFieldValue == true;
         }
         
@@ -216,12 +217,12 @@ namespace CQRiTPlugin
                     _lastKnownRowVersion = FetchCQRiTStateData().LastRowVersion;
 
                     bulkMessages.Clear();
-                    _status.SetStatus(InterfaceTypes.DeviceState.Connected, "");
+                    _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, "");
                 }
                 catch (Exception e)
                 {
                     _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
-                    _status.SetStatus(InterfaceTypes.DeviceState.Error, e.Message);
+                    _status.SetUserMonitorState(InterfaceTypes.DeviceState.Offline, e.Message);
                     _throttleEvent.WaitOne(30);
                 }
                 finally
@@ -265,7 +266,7 @@ namespace CQRiTPlugin
 
         private DuplexChannelFactory<ICQReXchange> CQRiTPerformOperation_DuplexClientFactory()
         {
-            var address = string.Format("{0}:{1}", _cqRiTGenericDeviceData.Address, _cqRiTGenericDeviceData.Port);
+            var address = string.Format("net.tcp://{0}:{1}/CQRexchange/", _cqRiTGenericDeviceData.Address, _cqRiTGenericDeviceData.Port);
             var callback = new CQReXchangeCallback();
 
             var binding = new NetTcpBinding();
@@ -283,7 +284,7 @@ namespace CQRiTPlugin
             {
                 var duplexClientFactory = CQRiTPerformOperation_DuplexClientFactory();
                 ICQReXchange proxy = duplexClientFactory.CreateChannel();
-                proxy.SetClientToken(_cqRiTGenericDeviceData.ClientToken);
+                proxy.SetClientToken(_cqRiTGenericDeviceData.SecurityToken);
 
                 var deactivatedUsers = new List<VelreLix.CQReXchange.GenericInterface.Contracts.User>();
                 foreach (var id in userIds)
@@ -307,7 +308,7 @@ namespace CQRiTPlugin
             catch (FaultException<CQReXchangeAPIFault> e)
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
-                _status.SetStatus(InterfaceTypes.DeviceState.Connected, e.Message);
+                _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, e.Message);
                 return null;
             }
         }
@@ -319,7 +320,7 @@ namespace CQRiTPlugin
                 int successCount = 0;
                 var duplexClientFactory = CQRiTPerformOperation_DuplexClientFactory();
                 ICQReXchange proxy = duplexClientFactory.CreateChannel();
-                proxy.SetClientToken(_cqRiTGenericDeviceData.ClientToken);
+                proxy.SetClientToken(_cqRiTGenericDeviceData.SecurityToken);
 
                 var mappedUsers = users.Where(x => x.CQRiTUserID.HasValue).ToList();
                 var unmappedUsers = users.Where(x => !x.CQRiTUserID.HasValue).ToList();
@@ -387,7 +388,7 @@ namespace CQRiTPlugin
             catch (FaultException<CQReXchangeAPIFault> e)
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
-                _status.SetStatus(InterfaceTypes.DeviceState.Connected, e.Message);
+                _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, e.Message);
                 return 0;
             }
         }
@@ -408,11 +409,11 @@ namespace CQRiTPlugin
             try
             {
                 var usersToUpdate = users.Where(x => !(x.CustomFields.GetFieldValue(
-                    CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CQRiTUserIdFieldName)) is int));
+                    CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CustomFieldCQRiTUserID)) is int));
                 
                 var duplexClientFactory = CQRiTPerformOperation_DuplexClientFactory();
                 ICQReXchange proxy = duplexClientFactory.CreateChannel();
-                proxy.SetClientToken(_cqRiTGenericDeviceData.ClientToken);
+                proxy.SetClientToken(_cqRiTGenericDeviceData.SecurityToken);
 
                 var userIds = usersToUpdate.Select(x => (uint)x.ID).ToList();
 
@@ -437,7 +438,7 @@ namespace CQRiTPlugin
                         var cqrid = (int)crUser.CQRiTUserID.Value;
 
                         iUser.CustomFields.SetFieldValue(
-                            CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CQRiTUserIdFieldName),
+                            CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CustomFieldCQRiTUserID),
                             cqrid, CustomFieldDescriptors.FieldType.Generic);
 
                         _touchedOutByIntegriti.TryAdd(iUser.ID, 0);
@@ -451,7 +452,7 @@ namespace CQRiTPlugin
             catch (FaultException<CQReXchangeAPIFault> e)
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
-                _status.SetStatus(InterfaceTypes.DeviceState.Connected, e.Message);
+                _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, e.Message);
             }
 
             
@@ -507,12 +508,13 @@ namespace CQRiTPlugin
                 throw new ArgumentException("Queried User cannot be null");
 
             var customFieldValue = integritiUser.CustomFields.GetFieldValue(
-                CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CQRiTUserIdFieldName));
+                CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CustomFieldCQRiTUserID));
             if (customFieldValue != null && customFieldValue is int)
                 cqRiTUser.CQRiTUserID = (uint)(int)customFieldValue;
 
 
-            var customFieldValueCQRiTUserPIN = integritiUser.PIN;
+            var customFieldValueCQRiTUserPIN = string.IsNullOrEmpty(_cqRiTGenericDeviceData.CustomFieldCQRiTUserPIN) ? integritiUser.PIN
+                : integritiUser.CustomFields.GetFieldValue(CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CustomFieldCQRiTUserPIN))?.ToString();
             if (customFieldValueCQRiTUserPIN != null)
             {
                 {
@@ -523,10 +525,10 @@ namespace CQRiTPlugin
                     }
                 }
             }
-            if (!string.IsNullOrEmpty(_cqRiTGenericDeviceData.CQRiTUserExtra1FieldName))
+            if (!string.IsNullOrEmpty(_cqRiTGenericDeviceData.CustomFieldCQRiTUserGroup))
             {
                 var extraField = (integritiUser.CustomFields.GetFieldValue(
-                    CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CQRiTUserExtra1FieldName)) as string);
+                    CustomFieldDescriptors.GetFieldKey(_cqRiTGenericDeviceData.CustomFieldCQRiTUserGroup)) as string);
 
                 if (!string.IsNullOrWhiteSpace(extraField))
                 {
@@ -627,7 +629,7 @@ namespace CQRiTPlugin
             {
                 var duplexClientFactory = CQRiTPerformOperation_DuplexClientFactory();
                 ICQReXchange proxy = duplexClientFactory.CreateChannel();
-                proxy.SetClientToken(_cqRiTGenericDeviceData.ClientToken);
+                proxy.SetClientToken(_cqRiTGenericDeviceData.SecurityToken);
 
                 var availableGroups =
                     proxy.GetAllUserGroups(true).Where(x => x.Active).ToList();
@@ -639,7 +641,7 @@ namespace CQRiTPlugin
             catch (FaultException<CQReXchangeAPIFault> e)
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
-                _status.SetStatus(InterfaceTypes.DeviceState.Connected, e.Message);
+                _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, e.Message);
                 return new List<Group>();
             }
             //Explicitly dont protect against commuications funk - we need to have all the cqrid so that we spread the groups corretly.
@@ -651,7 +653,7 @@ namespace CQRiTPlugin
             {
                 var duplexClientFactory = CQRiTPerformOperation_DuplexClientFactory();
                 ICQReXchange proxy = duplexClientFactory.CreateChannel();
-                proxy.SetClientToken(_cqRiTGenericDeviceData.ClientToken);
+                proxy.SetClientToken(_cqRiTGenericDeviceData.SecurityToken);
 
 
 
@@ -661,7 +663,7 @@ namespace CQRiTPlugin
             catch (FaultException<CQReXchangeAPIFault> e)
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
-                _status.SetStatus(InterfaceTypes.DeviceState.Connected, e.Message);
+                _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, e.Message);
             }
         }
 

@@ -8,7 +8,7 @@ namespace CQRiTPlugin
     /// Settings edited through a property grid; categories and display groups place each field
     /// under Connection or Custom Fields.
     /// </summary>
-    public class CQRiTGenericDeviceData
+    public partial class CQRiTGenericDeviceData
     {
         [DisplayName("Address"), Category("Connection"), DefaultValue("127.0.0.1")]
         [System.ComponentModel.Description("The address to connect to")]

@@ -1,7 +1,7 @@
 using IR.Integration.Util;
 using IR.Integriti.Common;
 using IR.Integriti.DbObjects;
-using IR.Integriti.DbObjects.CustomFieldDescriptors;
+using static IR.Integriti.DbObjects.CustomFieldDescriptors;
 using IR.Integriti.Integration.Interface.InterfaceTypes;
 
 

@@ -23,6 +23,7 @@ namespace CQRiTPlugin.Tests
     {
         private Process _process;
         private DuplexChannelFactory<ICQReXchange> _factory;
+        private ICQReXchange _client;
 
         public int Port { get; }
 
@@ -54,12 +55,17 @@ namespace CQRiTPlugin.Tests
 
         public void Type(string line) => _process.StandardInput.WriteLine(line);
 
+        // One channel for all of a test's own calls.
         public ICQReXchange Client()
         {
-            var binding = new NetTcpBinding();
-            binding.Security.Mode = SecurityMode.None;
-            _factory = _factory ?? new DuplexChannelFactory<ICQReXchange>(new CQReXchangeCallback(), binding, $"net.tcp://127.0.0.1:{Port}/CQRexchange/");
-            return _factory.CreateChannel();
+            if (_client == null)
+            {
+                var binding = new NetTcpBinding();
+                binding.Security.Mode = SecurityMode.None;
+                _factory = new DuplexChannelFactory<ICQReXchange>(new CQReXchangeCallback(), binding, $"net.tcp://127.0.0.1:{Port}/CQRexchange/");
+                _client = _factory.CreateChannel();
+            }
+            return _client;
         }
 
         public void Dispose()
@@ -87,6 +93,16 @@ namespace CQRiTPlugin.Tests
         }
 
         public static CQRiTGenericDeviceData Settings(int port) => new CQRiTGenericDeviceData { Port = port, SecurityToken = "token" };
+
+        public static CQRiTGenericDeviceData SyncSettings(int port)
+        {
+            var settings = Settings(port);
+            settings.SyncUsers = true;
+            settings.CustomFieldIsCQRiTUser = "IsCQRiTUser";
+            settings.CustomFieldCQRiTUserID = "CQRiTUserID";
+            settings.CustomFieldCQRiTUserGroup = "CQRiTUserGroup";
+            return settings;
+        }
 
         public static void WaitUntil(Func<bool> condition, int seconds = 20)
         {

@@ -23,11 +23,7 @@ namespace CQRiTPlugin.Tests
         public UserSyncTests()
         {
             var plugin = Plugin.Load(_host);
-            _settings = Plugin.Settings(_server.Port);
-            _settings.SyncUsers = true;
-            _settings.CustomFieldIsCQRiTUser = "IsCQRiTUser";
-            _settings.CustomFieldCQRiTUserID = "CQRiTUserID";
-            _settings.CustomFieldCQRiTUserGroup = "CQRiTUserGroup";
+            _settings = Plugin.SyncSettings(_server.Port);
             _settings.CustomFieldCQRiTUserPIN = "CQRiTPIN";
             _device = Plugin.Device(plugin, _settings);
             _second.CustomFields[CQRiTPluginDescription.CQRIT_CARD_TEMPLATE_RANKING] = "2";

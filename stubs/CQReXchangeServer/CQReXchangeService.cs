@@ -1,6 +1,7 @@
 // Stand-in for the CQRiT server: the CQReXchange members the plug-in calls, on data held in memory.
 // Errors are reported in each record's Error field, not as faults.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
@@ -8,7 +9,8 @@ using VelreLix.CQReXchange.GenericInterface.Contracts;
 
 namespace CQReXchangeServer
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    // One instance for all connections: Mono's per-session instancing fails when two sessions open at once.
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class CQReXchangeService : ICQReXchange
     {
         private static readonly object Lock = new object();
@@ -18,9 +20,16 @@ namespace CQReXchangeServer
         private static readonly List<LogEvent> LogEvents = new List<LogEvent>();
         private static uint _lastLogId;
 
+        private static readonly ConcurrentDictionary<string, Connection> Connections = new ConcurrentDictionary<string, Connection>();
+
         // Kept per connection.
-        private string _clientToken;
-        private bool _autoGenerateId;
+        private class Connection
+        {
+            public string ClientToken;
+            public bool AutoGenerateId;
+        }
+
+        private static Connection Current => Connections.GetOrAdd(OperationContext.Current.SessionId, id => new Connection());
 
         public static void AddLogEvent(string text, bool isAlarm)
         {
@@ -31,23 +40,24 @@ namespace CQReXchangeServer
             }
         }
 
-        public void SetClientToken(string clientToken) => _clientToken = clientToken;
+        public void SetClientToken(string clientToken) => Current.ClientToken = clientToken;
 
-        public void SetAutoGenerateCQRiTID(bool autoGenerateID) => _autoGenerateId = autoGenerateID;
+        public void SetAutoGenerateCQRiTID(bool autoGenerateID) => Current.AutoGenerateId = autoGenerateID;
 
         // Upsert by ThirdPartyUserID. With auto-generate on, an active user sent without a CQRiT id
         // keeps the one it has here or gets the next free one; an inactive one gives its id up.
         public IList<User> SetUsers(IList<User> userList)
         {
+            var autoGenerateId = Current.AutoGenerateId;
             lock (Lock)
             {
                 foreach (var user in userList)
                 {
                     var stored = Users.FirstOrDefault(x => x.ThirdPartyUserID == user.ThirdPartyUserID);
-                    if (user.CQRiTUserID == null && user.Active && _autoGenerateId)
+                    if (user.CQRiTUserID == null && user.Active && autoGenerateId)
                         user.CQRiTUserID = stored?.CQRiTUserID ?? (Users.Max(x => x.CQRiTUserID) ?? 0) + 1;
 
-                    if (user.CQRiTUserID == null && !_autoGenerateId)
+                    if (user.CQRiTUserID == null && !autoGenerateId)
                         user.Error = "No CQRiTUserID given and auto-generation is off";
                     else if (user.CQRiTUserID != null && Users.Any(x => x.CQRiTUserID == user.CQRiTUserID && x.ThirdPartyUserID != user.ThirdPartyUserID))
                         user.Error = $"CQRiTUserID {user.CQRiTUserID} belongs to another user";

@@ -9,8 +9,8 @@ using VelreLix.CQReXchange.GenericInterface.Contracts;
 
 namespace CQReXchangeServer
 {
-    // One instance for all connections: Mono's per-session instancing fails when two sessions open at once.
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    // An instance per call; the data and the per-connection state are static.
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class CQReXchangeService : ICQReXchange
     {
         private static readonly object Lock = new object();

@@ -24,7 +24,6 @@ namespace CQRiTPlugin.Tests
         {
             var plugin = Plugin.Load(_host);
             _settings = Plugin.SyncSettings(_server.Port);
-            _settings.CustomFieldCQRiTUserPIN = "CQRiTPIN";
             _device = Plugin.Device(plugin, _settings);
             _second.CustomFields[CQRiTPluginDescription.CQRIT_CARD_TEMPLATE_RANKING] = "2";
             _first.CustomFields[CQRiTPluginDescription.CQRIT_CARD_TEMPLATE_RANKING] = "1";
@@ -48,8 +47,7 @@ namespace CQRiTPlugin.Tests
 
         private void Start(bool pinFromCustomField = false)
         {
-            if (!pinFromCustomField)
-                _settings.CustomFieldCQRiTUserPIN = null;
+            _settings.CustomFieldCQRiTUserPIN = pinFromCustomField ? "CQRiTPIN" : null;
             _device.Attributes = new CQRiTPluginDescription().SerializeDeviceAttributes(_device, _settings);
             _connection = new CQRiTPluginDescription.ConnectionDetails(_device, _host);
             Assert.True(_connection.Start());

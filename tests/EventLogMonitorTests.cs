@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using IR.Integriti;
 using IR.Integriti.Integration.Interface.InterfaceTypes;
 using Xunit;
@@ -59,6 +60,23 @@ namespace CQRiTPlugin.Tests
                 {
                     connection.Shutdown();
                 }
+            }
+        }
+
+        [Fact]
+        public void Starting_again_closes_the_monitor_of_the_first_start()
+        {
+            using (var server = new CQRiTServer().Start())
+            {
+                var host = new InMemoryHost();
+                var connection = Start(host, server.Port, monitorAlarms: true);
+                Assert.True(connection.Start());
+                connection.Shutdown();
+
+                server.Type("key 4 taken");
+                Thread.Sleep(7000); // longer than the monitor's 5 s poll
+                Assert.True(server.Client().HasLogEvents());
+                Assert.Empty(host.Review);
             }
         }
 

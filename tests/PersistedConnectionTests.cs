@@ -58,6 +58,19 @@ namespace CQRiTPlugin.Tests
 
             plugin.StopPersistedConnection(device.Id);
             Assert.Single(host.DeviceStates);
+
+            var bare = new DeviceInfo { Id = Guid.NewGuid() }; // no stored attributes
+            plugin.AssignDeviceIntegritiAPI(bare, host);
+            plugin.StopPersistedConnection(bare.Id);
+            Assert.Equal((bare.Id, DeviceState.Offline, "Persisted Connection Stopped"), host.DeviceStates.Last());
+
+            // A connection whose start failed waits on the retry list, and stops from there.
+            var waiting = Plugin.Device(plugin, Plugin.SyncSettings(CQRiTServer.FreePort()));
+            host.RegisterDevice(waiting);
+            Assert.False(new CQRiTPluginDescription.ConnectionDetails(waiting, host).Start());
+            plugin.StopPersistedConnection(waiting.Id);
+            Assert.Empty(host.RegisteredDevices);
+            Assert.Equal((waiting.Id, DeviceState.Offline, "Persisted Connection Stopped"), host.DeviceStates.Last());
         }
     }
 }

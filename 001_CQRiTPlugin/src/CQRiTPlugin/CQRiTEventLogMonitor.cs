@@ -54,6 +54,7 @@ namespace CQRiTPlugin
 		//
 		public void EventLogMonitorThreadProc()
 		{
+			DuplexChannelFactory<ICQReXchange> channelFactory = null;
 			try
 			{
 				var webServiceAddress = $@"net.tcp://{m_deviceData.Address}:{m_deviceData.Port}/CQRexchange/";
@@ -64,7 +65,7 @@ namespace CQRiTPlugin
 				binding.Security.Transport.ProtectionLevel = ProtectionLevel.EncryptAndSign;
 				binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.Windows;
 				binding.Security.Mode = SecurityMode.None;
-				DuplexChannelFactory<ICQReXchange> channelFactory = new DuplexChannelFactory<ICQReXchange>(iTCallback, binding, webServiceAddress);
+				channelFactory = new DuplexChannelFactory<ICQReXchange>(iTCallback, binding, webServiceAddress);
 				ICQReXchange iTProxy = channelFactory.CreateChannel();
 				iTProxy.SetClientToken(m_deviceData.SecurityToken);
 
@@ -103,6 +104,7 @@ namespace CQRiTPlugin
 			}
 			catch (Exception ex)
 			{
+				channelFactory?.Abort();
 				m_loggingOracle.LogMessage(LogSeverity.Error, Resources.ERROR_Failed_to_start, ex);
 				m_connectionStatus.SetEventLogState(DeviceState.OfflineBadAddress, ex.Message);
 				m_loggingOracle.LogVisibleMessage(m_deviceInfo, m_deviceInfo, EventCategory.DedicatedDevice.ToString(), Resources.INFO_ServiceWorkerFailed + ex.Message, Transitions.DeviceExternalInput_AlarmNormalised, DateTimeOffset.Now);

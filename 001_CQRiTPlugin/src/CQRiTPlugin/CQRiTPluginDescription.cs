@@ -152,9 +152,12 @@ namespace CQRiTPlugin
 
         public static void ReconnectionCallback(object state)
         {
-            // Iterate over a copy, because a successful Start removes entries from RetryList and a
-            // failed one may enqueue, both during the loop.
-            foreach (var cd in RetryList.ToList())
+            // Iterate over a copy, taken under the lock, because a successful Start removes entries
+            // from RetryList and a failed one may enqueue, both during the loop.
+            List<ConnectionDetails> retries;
+            lock (lockRetryList)
+                retries = RetryList.ToList();
+            foreach (var cd in retries)
             {
                 // On failure Start has already put itself back on the retry list, so only success
                 // needs handling here.
@@ -234,7 +237,7 @@ namespace CQRiTPlugin
                 CQRiTGenericDeviceData deviceData = IntegrationSerializeHelper.DeserializeItem<CQRiTGenericDeviceData>(Device.Attributes);
                 // The logging level is taken once, at construction. Start rereads the attributes,
                 // so other settings are picked up on each restart.
-                this.LoggingOracle = new LoggingOracle(CQRiT.CQRiT.CQRiTIntegrationLang.CQRiTIntegrationLang.CQRiT_Integration_Name, CQRiTPluginDescription.HostInterface, deviceData.LoggingLevelString);
+                this.LoggingOracle = new LoggingOracle(CQRiT.CQRiT.CQRiTIntegrationLang.CQRiTIntegrationLang.CQRiT_Integration_Name, CQRiTPluginDescription.HostInterface, deviceData?.LoggingLevelString);
                 this.IntegritiAPI = IntegritiAPI;
             }
 
@@ -249,6 +252,9 @@ namespace CQRiTPlugin
                 {
                     //Read device data
                     CQRiTGenericDeviceData deviceData = IntegrationSerializeHelper.DeserializeItem<CQRiTGenericDeviceData>(Device.Attributes);
+
+                    // Close the monitors of an earlier start before they are replaced.
+                    Shutdown();
 
                     //Start EventLog Monitor
                     this.EventLogMonitor = new CQRiTEventLogMonitor(Device, deviceData, CQRiTPluginDescription.HostInterface, Status, LoggingOracle);
@@ -266,6 +272,8 @@ namespace CQRiTPlugin
                     //Update status.
                     CQRiTPluginDescription.HostInterface.UpdateDeviceState(Device.Id, DeviceState.Offline, string.Format("Failed: Connection Error: ({0})", e.Message));
                     LoggingOracle.LogError(string.Format("Failed: Connection Error: ({0}),({1})", e.Message, e.StackTrace));
+                    // Close a monitor this start already opened, so the retry starts from none.
+                    Shutdown();
                     // Hands the connection to the retry timer, which calls Start again later.
                     CQRiTPluginDescription.RetryList_Enqueue(this);
                     return false;
@@ -295,8 +303,14 @@ namespace CQRiTPlugin
         public void StopPersistedConnection(Guid deviceId)
         {
             ConnectionDetails connectionDetails;
+            // A connection waiting for a retry is stopped too, so the retry timer does not start it again.
+            lock (lockRetryList)
+            {
+                connectionDetails = RetryList.FirstOrDefault(c => c.Device.Id == deviceId);
+                RetryList.Remove(connectionDetails);
+            }
 
-            if (ConnectionDictionary.TryGetValue(deviceId, out connectionDetails))
+            if (connectionDetails != null || ConnectionDictionary.TryGetValue(deviceId, out connectionDetails))
             {
                 // Close the monitors before unregistering the device and reporting it Offline.
                 connectionDetails.Shutdown();

@@ -309,7 +309,8 @@ namespace CQRiTPlugin
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
                 _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, e.Message);
-                return null;
+                // The monitor keeps the batch and sends it again.
+                throw;
             }
         }
 
@@ -389,7 +390,8 @@ namespace CQRiTPlugin
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
                 _status.SetUserMonitorState(InterfaceTypes.DeviceState.Online, e.Message);
-                return 0;
+                // The monitor keeps the batch and its row version, and sends it again.
+                throw;
             }
         }
 
@@ -722,6 +724,8 @@ namespace CQRiTPlugin
             catch (Exception e)
             {
                 _oracle.LogMessage(LogSeverity.Error, $"{e.Message}\r\n{e.StackTrace}");
+                // The monitor does not start without the changes it missed; the connection retries.
+                throw;
             }
             finally
             {

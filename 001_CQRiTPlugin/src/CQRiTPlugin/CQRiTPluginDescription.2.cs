@@ -155,6 +155,8 @@ namespace CQRiTPlugin
                 try
                 {
                     CQRiTGenericDeviceData deviceData = IntegrationSerializeHelper.DeserializeItem<CQRiTGenericDeviceData>(Device.Attributes); //Get the JSON from device attributes using the serialize helper
+                    // Stop the monitors of an earlier start before they are replaced.
+                    Shutdown();
                     // The user monitor is also created when only the event log monitor is enabled.
                     if (deviceData.EnableUserMonitor || deviceData.EnableEventLogMonitor)
                     {
@@ -243,13 +245,18 @@ namespace CQRiTPlugin
         }
 
         /// <summary>
-        /// Iterates a snapshot, so entries can be removed during the loop. A device that starts is
-        /// moved to the running map. Devices that fail stay queued for the next tick, and the timer
-        /// keeps firing every 60 seconds even when the list is empty.
+        /// Iterates a snapshot taken under sLock, so entries can be removed during the loop. A device
+        /// that starts is moved to the running map. Devices that fail stay queued for the next tick,
+        /// and the timer keeps firing every 60 seconds even when the list is empty.
         /// </summary>
         public static void ReconnectionCallback(Object state)
         {
-            foreach (var desc in FailedIniialisation.ToList())
+            List<ConnectionDetails> failed;
+            lock (sLock)
+            {
+                failed = FailedIniialisation.ToList();
+            }
+            foreach (var desc in failed)
             {
                 if (desc.Start())
                 {
@@ -294,17 +301,26 @@ namespace CQRiTPlugin
             if (RunningPlugins.TryGetValue(device.DeviceId, out var deviceDetails))
             {
                 HostInterface.UploadDeviceEvents("Connection re-initialized", new List<DeviceInfo>(), EventCategory.System);
-                RunningPlugins[device.DeviceId].Start();
+                if (!RunningPlugins[device.DeviceId].Start())
+                {
+                    AddConnectionToFailedReconnection(deviceDetails);
+                }
             }
         }
 
         /// <summary>
-        /// Stops the monitors before removing the entry, then reports the device as ERROR. Unknown
-        /// ids are ignored.
+        /// Stops the monitors before removing the entry, then reports the device as ERROR. A device
+        /// waiting for a retry leaves the failed list too. Unknown ids are ignored.
         /// </summary>
         public void StopPersistedConnection(Guid deviceId)
         {
-            if (RunningPlugins.TryGetValue(deviceId, out var deviceDetails))
+            ConnectionDetails deviceDetails;
+            lock (sLock)
+            {
+                deviceDetails = FailedIniialisation.FirstOrDefault(d => d.Device.DeviceId.Equals(deviceId));
+                FailedIniialisation.Remove(deviceDetails);
+            }
+            if (deviceDetails != null || RunningPlugins.TryGetValue(deviceId, out deviceDetails))
             {
                 deviceDetails.Shutdown();
                 var removed = RunningPlugins.Remove(deviceId);

@@ -140,8 +140,8 @@ namespace CQRiTPlugin
                 return false;
             }
 
-            // Check the editor type of the property "CQRiTUserPIN"
-            if (Pin.CustomFieldEditorType != CustomFieldEditorType.CheckBox)
+            // Check the editor type of the property "IsCQRiTUser"
+            if (IsCQRiTUser != null && IsCQRiTUser.CustomFieldEditorType != CustomFieldEditorType.CheckBox)
             {
                 Interface.Helpers.DeviceStatus.SetState(status, DeviceState.InError, "Property CQRiTUser must be boolean.");
                 return false;
@@ -334,10 +334,11 @@ namespace CQRiTPlugin
             Api.MessageReceived -= Api_MessageReceived;
 
             ExitMonitor = true;
-            queueUpdates.Set();
+            // The events are null when the custom field check stopped the constructor
+            queueUpdates?.Set();
 
             // release the database
-            var res = databaseConnection.Set();
+            var res = databaseConnection?.Set();
 
             if (monitorThread != null)
             {
@@ -452,7 +453,8 @@ namespace CQRiTPlugin
                 Api.LogError(string.Format("CQRiTReader : Error '{0}' removing items from CQRiT {1}", ex.Message, ex.StackTrace));
 
                 Interface.Helpers.DeviceStatus.SetState(status, DeviceState.Ok, ex.Message);
-                return null;
+                // The monitor thread keeps the changes and tries them again
+                throw;
             }
         }
 
@@ -576,7 +578,8 @@ namespace CQRiTPlugin
                 Api.LogError(string.Format("CQRiTReader : Error '{0}' adding items to the CQRiT {1}",
                                                                                                                  ex.Message, ex.StackTrace));
                 Interface.Helpers.DeviceStatus.SetState(status, DeviceState.Ok, ex.Message);
-                return 0;
+                // The monitor thread keeps the changes and their row version and tries them again
+                throw;
             }
         }
 
@@ -624,6 +627,8 @@ namespace CQRiTPlugin
                         Api.Save(user, session);
                     }
                 }
+
+                channelCreator.Close();
             }
             catch (FaultException<CQReXchangeAPIFault> ex)
             {
@@ -913,6 +918,8 @@ namespace CQRiTPlugin
             catch (Exception ex)
             {
                 Api.LogError(string.Format("CQRiT : Error '{0}' calling looking for unupdated items {1}", ex.Message, ex.StackTrace));
+                // Don't start the monitor without the changes it missed, the connection tries again
+                throw;
             }
             finally
             {

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
 using VelreLix.CQReXchange.GenericInterface.Contracts;
 using Xunit;
 
@@ -27,6 +30,23 @@ namespace CQRiTPlugin.Tests
                 CQReXchangeCallback.HasLogEvents -= counting;
                 CQReXchangeCallback.HasLogEvents -= failing;
             }
+        }
+
+        [Fact]
+        public void A_fault_detail_and_an_active_user_keep_their_values_through_serializers()
+        {
+            var faults = new DataContractSerializer(typeof(CQReXchangeAPIFault));
+            var stream = new MemoryStream();
+            faults.WriteObject(stream, new CQReXchangeAPIFault { ErrorMessage = "no such user" });
+            stream.Position = 0;
+            var fault = (CQReXchangeAPIFault)faults.ReadObject(stream);
+            Assert.Equal((CQReXchangeAPIFault.CQReXchangeAPIErrorCodes.GeneralError, "no such user"), (fault.ErrorCode, fault.ErrorMessage));
+
+            // XmlSerializer leaves out a value equal to its declared default.
+            var users = new XmlSerializer(typeof(User));
+            var text = new StringWriter();
+            users.Serialize(text, new User { Active = true });
+            Assert.True(((User)users.Deserialize(new StringReader(text.ToString()))).Active);
         }
     }
 }

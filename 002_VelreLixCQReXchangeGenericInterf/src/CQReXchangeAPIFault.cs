@@ -30,8 +30,10 @@ namespace VelreLix.CQReXchange.GenericInterface.Contracts
         /// Unset code reads as GeneralError, the value 1.
         /// </summary>
         [DefaultValue(CQReXchangeAPIErrorCodes.GeneralError)]
-        public CQReXchangeAPIErrorCodes ErrorCode { get; set; }
+        [DataMember]
+        public CQReXchangeAPIErrorCodes ErrorCode { get; set; } = CQReXchangeAPIErrorCodes.GeneralError;
 
+        [DataMember]
         public string ErrorMessage { get; set; }
         #endregion
     }

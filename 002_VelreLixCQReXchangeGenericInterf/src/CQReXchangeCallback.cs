@@ -20,15 +20,15 @@ namespace VelreLix.CQReXchange.GenericInterface.Contracts
         public void OnHasLogEvents()
         {
             // Exceptions from handlers are swallowed so a failing subscriber cannot fault the
-            // service callback channel.
-            try
+            // service callback channel, nor keep the next subscriber from being called.
+            foreach (HasLogEventsHandler handler in HasLogEvents?.GetInvocationList() ?? new System.Delegate[0])
             {
-                if (HasLogEvents != null)
+                try
                 {
-                    HasLogEvents();
+                    handler();
                 }
+                catch { }
             }
-            catch { }
         }
         #endregion
     }

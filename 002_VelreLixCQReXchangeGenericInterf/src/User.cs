@@ -20,7 +20,7 @@ namespace VelreLix.CQReXchange.GenericInterface.Contracts
         private long? facilityCode = null;
         private long? cardID = null;
         private long? issueCode = null;
-        private bool active;
+        private bool active = true;
         private bool isThirdPartyUser = false;
         private string cqReXchangeInstanceID = null;
         private string error = null;

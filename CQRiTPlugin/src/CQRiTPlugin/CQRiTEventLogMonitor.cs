@@ -21,8 +21,8 @@ namespace CQRiTPlugin
 		private DeviceInfo m_deviceInfo;
 		private CQRiTGenericDeviceData m_deviceData;
 
-		private volatile bool m_shouldDoWork = false;
-		private Thread m_processingIRCMDSThread = null;
+		private volatile bool m_shuttingDown = false;
+		private Thread m_monitorThread = null;
 		private AutoResetEvent m_noWorkYetAvailable_ResetEvent;
 
 		private IHostInterface m_hostInterface = null;
@@ -46,8 +46,8 @@ namespace CQRiTPlugin
 			m_loggingOracle = loggingOracle;
 			m_noWorkYetAvailable_ResetEvent = new AutoResetEvent(false);
 
-			m_processingIRCMDSThread = new Thread(EventLogMonitorThreadProc);
-			m_processingIRCMDSThread.Start();
+			m_monitorThread = new Thread(EventLogMonitorThreadProc);
+			m_monitorThread.Start();
 		}
 
 		//------------------------------------------------------------------------------
@@ -71,9 +71,9 @@ namespace CQRiTPlugin
 
 				m_connectionStatus.SetEventLogState(DeviceState.Online, "");
 
-				while (m_shouldDoWork == false)
+				while (m_shuttingDown == false)
 				{
-					bool gotMsg = m_noWorkYetAvailable_ResetEvent.WaitOne(THREAD_WAIT_TIME_MS);
+					m_noWorkYetAvailable_ResetEvent.WaitOne(THREAD_WAIT_TIME_MS);
 
 					if (iTProxy.HasLogEvents() == true)
 					{
@@ -108,7 +108,7 @@ namespace CQRiTPlugin
 				m_loggingOracle.LogMessage(LogSeverity.Error, Resources.ERROR_Failed_to_start, ex);
 				m_connectionStatus.SetEventLogState(DeviceState.OfflineBadAddress, ex.Message);
 				m_loggingOracle.LogVisibleMessage(m_deviceInfo, m_deviceInfo, EventCategory.DedicatedDevice.ToString(), Resources.INFO_ServiceWorkerFailed + ex.Message, Transitions.DeviceExternalInput_AlarmNormalised, DateTimeOffset.Now);
-				m_shouldDoWork = true;
+				m_shuttingDown = true;
 			}
 		}
 
@@ -116,10 +116,10 @@ namespace CQRiTPlugin
 		//
 		public void Shutdown()
 		{
-			m_shouldDoWork = true;
-			if (m_processingIRCMDSThread != null)
+			m_shuttingDown = true;
+			if (m_monitorThread != null)
 			{
-				m_processingIRCMDSThread.Join();
+				m_monitorThread.Join();
 			}
 		}
 	}

@@ -1,4 +1,3 @@
-// File: CQRiTPluginDescription.cs
 using System;
 using System.Collections.Generic;
 using IR.Integration.Util;
@@ -51,9 +50,8 @@ namespace CQRiTPlugin
 
         public object RetrieveAttributesForDefaultEditor(DeviceInfo context)
         {
-            CQRiTGenericDeviceData cQRiTGenericDeviceData = IntegrationSerializeHelper.DeserializeItem<CQRiTGenericDeviceData>(context.Attributes);
             // Devices with no stored attributes get a default data object for the editor.
-            return cQRiTGenericDeviceData ?? new CQRiTGenericDeviceData(); 
+            return IntegrationSerializeHelper.DeserializeItem<CQRiTGenericDeviceData>(context.Attributes) ?? new CQRiTGenericDeviceData();
         }
 
         public string SerializeDeviceAttributes(DeviceInfo context, object attributes)
@@ -109,11 +107,11 @@ namespace CQRiTPlugin
         private static List<ConnectionDetails> RetryList = new List<ConnectionDetails>();
         private static object lockRetryList = new object();
         /// <summary>
-        /// The timer is created stopped (due time -1) and only starts once RetryList_Enqueue calls
+        /// The timer is created stopped (due time Timeout.Infinite) and only starts once RetryList_Enqueue calls
         /// Change. RetryInterval is a const, so it can be used here even though it is declared
         /// further down.
         /// </summary>
-        private static Timer RetryTimer = new Timer(new TimerCallback(ReconnectionCallback), null, -1, RetryInterval);
+        private static Timer RetryTimer = new Timer(new TimerCallback(ReconnectionCallback), null, Timeout.Infinite, RetryInterval);
 
         public void BeginPersistedConnection(DeviceInfo device)
         {
@@ -314,7 +312,7 @@ namespace CQRiTPlugin
             {
                 // Close the monitors before unregistering the device and reporting it Offline.
                 connectionDetails.Shutdown();
-                var removeSuccess = ConnectionDictionary.Remove(deviceId);
+                ConnectionDictionary.Remove(deviceId);
                 connectionDetails.IntegritiAPI.UnregisterDevice(connectionDetails.Device);
                 HostInterface.UpdateDeviceState(deviceId, DeviceState.Offline, "Persisted Connection Stopped");
 

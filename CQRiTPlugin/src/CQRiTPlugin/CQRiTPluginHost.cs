@@ -1,4 +1,3 @@
-// File: CQRiTPluginHost.cs
 using System.Collections.Generic;
 using IR.Integriti.Integration.Interface;
 

@@ -378,9 +378,9 @@ namespace CQRiTPlugin
                     m.Error = null;
                     m.Active = false;
                 }
-                var result_Deactivations = proxy.SetUserGroupMemberships(membershipsToDeactivate);
-                var result_Group = proxy.SetUserGroups(groupsToCreate);
-                var result_Activations = proxy.SetUserGroupMemberships(membershipsToActivate);
+                proxy.SetUserGroupMemberships(membershipsToDeactivate);
+                proxy.SetUserGroups(groupsToCreate);
+                proxy.SetUserGroupMemberships(membershipsToActivate);
                 
 
                 duplexClientFactory.Close();
@@ -556,8 +556,7 @@ namespace CQRiTPlugin
                 }
 
                 var cardNo = card.CardNo;
-                var parseResult = long.TryParse(cardNo, out var hidNumber);
-                if (!parseResult)
+                if (!long.TryParse(cardNo, out var hidNumber))
                     _oracle.LogMessage(LogSeverity.Error,
                         $"Card HID Number is {cardNo} and will not parse into a long");
 
@@ -686,7 +685,7 @@ namespace CQRiTPlugin
         {
             FetchGroupMappings();
 
-            CQRiTStateData _cqrtStateData = FetchCQRiTStateData();
+            var stateData = FetchCQRiTStateData();
 
             object session = null;
 
@@ -694,10 +693,10 @@ namespace CQRiTPlugin
             {
                 session = _api.GetSession();
 
-                var users = _api.Query<User>(session).Where(x => x.RowVersion > _cqrtStateData.LastRowVersion).OrderBy(x => x.RowVersion).ToList();
+                var users = _api.Query<User>(session).Where(x => x.RowVersion > stateData.LastRowVersion).OrderBy(x => x.RowVersion).ToList();
                 var userLongIDs = new HashSet<long>(users.Select(x=> x.ID));
 
-                var deletedUsers = _api.Query<DeletedEntity>(session).Where(x => x.RowVersion > _cqrtStateData.LastRowVersion).OrderBy(x => x.RowVersion).ToList();
+                var deletedUsers = _api.Query<DeletedEntity>(session).Where(x => x.RowVersion > stateData.LastRowVersion).OrderBy(x => x.RowVersion).ToList();
                 var deletedUsersLongIds = new HashSet<long>(deletedUsers.Where(x => Entity.GetEntityType(x.ID) == EntityType.User).Select(x => x.ID));
 
                 deletedUsersLongIds = new HashSet<long>(deletedUsersLongIds.Where(x => !userLongIDs.Contains(x)));

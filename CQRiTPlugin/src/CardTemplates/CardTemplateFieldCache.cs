@@ -23,7 +23,7 @@ namespace CardTemplates
 		//
 		protected override void DefineRequiredCustomFields()
 		{
-			var commandLineFieldData = new IR.Integration.Util.CustomFieldData(
+			new IR.Integration.Util.CustomFieldData(
 				parentObjectDataCache: this,
 				type: typeof(IR.Integriti.DbObjects.CardTemplate),
 				name: Resources.STR_Cardtemplate_Field_Name,

@@ -53,31 +53,68 @@ namespace CQReXchangeServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        // Each connection is relayed to the service; the next is taken once this one has had its first answer.
+        // Each connection is relayed to the service once the service has answered the client's preamble; the next is
+        // taken after that. Mono's listener also drops a new connection while another closes: a dropped one is made again.
         private static void HandOn(TcpListener front, int innerPort)
         {
             while (true)
             {
                 var outer = front.AcceptTcpClient();
-                var inner = new TcpClient("127.0.0.1", innerPort);
-                var answered = new ManualResetEventSlim();
-                Relay(outer, inner, null);
-                Relay(inner, outer, answered);
-                answered.Wait(2000);
+                try
+                {
+                    var preamble = ReadPreamble(outer.GetStream());
+                    var answer = -1;
+                    while (answer < 0)
+                    {
+                        var inner = new TcpClient("127.0.0.1", innerPort);
+                        try
+                        {
+                            inner.GetStream().Write(preamble, 0, preamble.Length);
+                            answer = inner.GetStream().ReadByte();
+                        }
+                        catch (IOException)
+                        {
+                        }
+                        if (answer < 0)
+                            inner.Close();
+                        else
+                        {
+                            outer.GetStream().WriteByte((byte)answer);
+                            Relay(outer, inner);
+                            Relay(inner, outer);
+                        }
+                    }
+                }
+                catch (IOException)
+                {
+                    outer.Close();
+                }
             }
         }
 
-        private static async void Relay(TcpClient from, TcpClient to, ManualResetEventSlim answered)
+        // The client's preamble (.NET message framing) ends with the record 0x0C; then the client waits for the answer.
+        private static byte[] ReadPreamble(NetworkStream stream)
+        {
+            var preamble = new MemoryStream();
+            int b;
+            while ((b = stream.ReadByte()) != 0x0C)
+            {
+                if (b < 0)
+                    throw new IOException("The client left before its preamble ended.");
+                preamble.WriteByte((byte)b);
+            }
+            preamble.WriteByte(0x0C);
+            return preamble.ToArray();
+        }
+
+        private static async void Relay(TcpClient from, TcpClient to)
         {
             var buffer = new byte[65536];
             try
             {
                 int count;
                 while ((count = await from.GetStream().ReadAsync(buffer, 0, buffer.Length)) > 0)
-                {
                     await to.GetStream().WriteAsync(buffer, 0, count);
-                    answered?.Set();
-                }
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
             {

@@ -30,10 +30,10 @@ namespace CQRiTPlugin.Tests
                 {
                     server.Type("alarm door forced");
                     server.Type("key 4 taken");
-                    Plugin.WaitUntil(() => host.Review.Count >= 2);
-                    Assert.Equal(new[] { "Alarm: alarm door forced", "Normal: key 4 taken" }, host.Review);
+                    Plugin.WaitUntil(() => host.Review.Copy().Count >= 2);
+                    Assert.Equal(new[] { "Alarm: alarm door forced", "Normal: key 4 taken" }, host.Review.Copy());
                     Plugin.WaitUntil(() => !server.Client().HasLogEvents());
-                    Assert.Contains((connection.Device.Id, DeviceState.Online, "EventLogState: Online\nUserMonitorState: Offline"), host.DeviceStates);
+                    Assert.Contains((connection.Device.Id, DeviceState.Online, "EventLogState: Online\nUserMonitorState: Offline"), host.DeviceStates.Copy());
                 }
                 finally
                 {
@@ -53,8 +53,8 @@ namespace CQRiTPlugin.Tests
                 {
                     server.Type("alarm door forced");
                     server.Type("key 4 taken");
-                    Plugin.WaitUntil(() => host.Review.Count >= 1 && !server.Client().HasLogEvents());
-                    Assert.Equal(new[] { "Normal: key 4 taken" }, host.Review);
+                    Plugin.WaitUntil(() => host.Review.Copy().Count >= 1 && !server.Client().HasLogEvents());
+                    Assert.Equal(new[] { "Normal: key 4 taken" }, host.Review.Copy());
                 }
                 finally
                 {
@@ -85,7 +85,7 @@ namespace CQRiTPlugin.Tests
         {
             var host = new InMemoryHost();
             var connection = Start(host, CQRiTServer.FreePort(), monitorAlarms: true);
-            Plugin.WaitUntil(() => host.Review.Count >= 1);
+            Plugin.WaitUntil(() => host.Review.Copy().Count >= 1);
             connection.Shutdown();
 
             Assert.StartsWith("Alarm: CQRiT event log monitor failed: ", host.Review.Single());

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -102,6 +103,13 @@ namespace CQRiTPlugin.Tests
             settings.CustomFieldCQRiTUserID = "CQRiTUserID";
             settings.CustomFieldCQRiTUserGroup = "CQRiTUserGroup";
             return settings;
+        }
+
+        // A copy of a host list that the plug-in may still be adding to, taken under the lock it adds with.
+        public static List<T> Copy<T>(this List<T> list)
+        {
+            lock (list)
+                return list.ToList();
         }
 
         public static void WaitUntil(Func<bool> condition, int seconds = 20)

@@ -22,13 +22,13 @@ namespace CQRiTPlugin.Tests
 
             var connection = new CQRiTPluginDescription.ConnectionDetails(device, host);
             Assert.False(connection.Start());
-            Assert.Contains(host.DeviceStates, s => s.State == DeviceState.Offline && s.Message.StartsWith("Failed: Connection Error: ("));
-            Assert.Equal(DeviceState.Offline, host.DeviceStates.Last().State);
+            Assert.Contains(host.DeviceStates.Copy(), s => s.State == DeviceState.Offline && s.Message.StartsWith("Failed: Connection Error: ("));
+            Assert.Equal(DeviceState.Offline, host.DeviceStates.Copy().Last().State);
 
             using (var server = new CQRiTServer(port).Start())
             {
                 Plugin.WaitUntil(() => server.Client().GetUserByID((uint)user.ID) != null
-                    && host.DeviceStates.Any(s => s.Message.StartsWith("EventLogState: Online")), 40);
+                    && host.DeviceStates.Copy().Any(s => s.Message.StartsWith("EventLogState: Online")), 40);
 
                 host.RegisterDevice(device); // as BeginPersistedConnection does behind the licence check
                 plugin.StopPersistedConnection(device.Id);

@@ -55,7 +55,7 @@ namespace CQRiTPlugin.Tests
 
         private void WaitForSync(int batches)
         {
-            Plugin.WaitUntil(() => _host.Log.Count(l => l.Contains("CQRiT RowVersion") && l.Contains(" updated to ")) >= batches);
+            Plugin.WaitUntil(() => _host.Log.Copy().Count(l => l.Contains("CQRiT RowVersion") && l.Contains(" updated to ")) >= batches);
         }
 
         private CQRiTUser OnServer(User user) => _server.Client().GetUserByID((uint)user.ID);
@@ -96,7 +96,7 @@ namespace CQRiTPlugin.Tests
             Assert.Equal((int)OnServer(bob).CQRiTUserID.Value, bob.CustomFields["CQRiTUserID"]);
             Assert.NotEqual(ann.CustomFields["CQRiTUserID"], bob.CustomFields["CQRiTUserID"]);
             Assert.Equal("{\"LastRowVersion\":" + bob.RowVersion + "}", _host.CustomValues[_device.Id]);
-            Assert.Contains(_host.DeviceStates, s => s.Message.EndsWith("UserMonitorState: Online"));
+            Assert.Contains(_host.DeviceStates.Copy(), s => s.Message.EndsWith("UserMonitorState: Online"));
         }
 
         [Fact]
@@ -118,7 +118,7 @@ namespace CQRiTPlugin.Tests
             WaitForSync(3);
             Assert.True(IsMember(ann, "Night"));
             Assert.False(IsMember(ann, "Day"));
-            Assert.Equal(3, _host.Log.Count(l => l.Contains("Sending 1 users to CQRiT")));
+            Assert.Equal(3, _host.Log.Copy().Count(l => l.Contains("Sending 1 users to CQRiT")));
         }
 
         [Fact]
@@ -150,13 +150,13 @@ namespace CQRiTPlugin.Tests
 
             Assert.Equal((20L, 1003L, false, 4321UL), (OnServer(ann).FacilityCode.Value, OnServer(ann).CardID.Value, OnServer(ann).IgnoreBiometricData, OnServer(ann).CQRiTUserPIN.Value));
             Assert.Equal((true, null, null), (OnServer(bob).IgnoreBiometricData, OnServer(bob).CardID, OnServer(bob).CQRiTUserPIN));
-            Assert.Contains("Error: CQRiT: Card HID Number is ABC and will not parse into a long", _host.Log);
+            Assert.Contains("Error: CQRiT: Card HID Number is ABC and will not parse into a long", _host.Log.Copy());
 
             _connection.Shutdown();
             bob.FirstName = "Robert";
             _host.Save(bob, null);
             Start();
-            Assert.Equal("High: Updaing 1 users to CQRiT.", _host.Review.Last());
+            Assert.Equal("High: Updaing 1 users to CQRiT.", _host.Review.Copy().Last());
             WaitForSync(2);
             Assert.Equal("Robert", OnServer(bob).FirstName);
         }

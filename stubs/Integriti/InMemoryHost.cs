@@ -85,7 +85,7 @@ namespace IR.Integriti
 
         public void UnregisterDevice(DeviceInfo device)
         {
-            lock (_lock)
+            lock (RegisteredDevices)
                 RegisteredDevices.Remove(device.Id);
             Console.WriteLine($"[unregistered] {device.Id}");
         }
@@ -141,9 +141,10 @@ namespace IR.Integriti
             });
         }
 
+        // Each list is locked on itself, so a reader can take a copy under the same lock.
         private void Keep<T>(List<T> list, T item, string label)
         {
-            lock (_lock)
+            lock (list)
                 list.Add(item);
             Console.WriteLine(label + item);
         }

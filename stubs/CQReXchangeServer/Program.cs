@@ -54,7 +54,8 @@ namespace CQReXchangeServer
         }
 
         // Each connection is relayed to the service once the service has answered the client's preamble; the next is
-        // taken after that. Mono's listener also drops a new connection while another closes: a dropped one is made again.
+        // taken after that. Mono's listener also drops a new connection while another closes, or now and then leaves it
+        // unaccepted: one dropped, or not answered within two seconds, is made again.
         private static void HandOn(TcpListener front, int innerPort)
         {
             while (true)
@@ -66,11 +67,12 @@ namespace CQReXchangeServer
                     var answer = -1;
                     while (answer < 0)
                     {
-                        var inner = new TcpClient("127.0.0.1", innerPort);
+                        var inner = new TcpClient("127.0.0.1", innerPort) { ReceiveTimeout = 2000 };
                         try
                         {
                             inner.GetStream().Write(preamble, 0, preamble.Length);
                             answer = inner.GetStream().ReadByte();
+                            inner.ReceiveTimeout = 0;
                         }
                         catch (IOException)
                         {
